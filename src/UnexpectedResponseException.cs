@@ -1,0 +1,11 @@
+using System;
+
+namespace drateDex.Helpdesk.Notifier
+{
+    public class UnexpectedResponseException : Exception
+    {
+        public UnexpectedResponseException()
+        {
+        }
+    }
+}
