@@ -127,9 +127,12 @@ namespace drateDex.Helpdesk.Notifier
 
         /// <summary>
         /// The hooks are removed here so that global input no longer reaches a closing popup.
+        /// The event is marked handled so the tray icon leaves the popup open for the FadeOut
+        /// storyboard, whose OnFadeOutCompleted closes it.
         /// </summary>
         private void OnBalloonClosing(object sender, RoutedEventArgs e)
         {
+            e.Handled = true;
             this.isClosing = true;
 
             HookManager.MouseMove -= this.HookManager_MouseEvent;
