@@ -53,7 +53,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
         /// </summary>
         public void ResetBalloonCloseTimer(bool restart)
         {
-            this.ResetBalloonCloseTimer();
+            base.ResetBalloonCloseTimer();
             this.closeTimer.Stop();
             if (restart && this.balloonTimeout.HasValue)
             {
