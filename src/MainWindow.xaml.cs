@@ -319,7 +319,7 @@ namespace drateDex.Helpdesk.Notifier
                     retry = ShowNewTickets();
                 }
             }
-            while( retry );
+            while( success && retry );
 
             if( success && !timer.IsEnabled )
             {
