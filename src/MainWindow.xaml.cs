@@ -204,14 +204,16 @@ namespace drateDex.Helpdesk.Notifier
 
         private string FetchNewTicketsXML()
         {
-            WebClient wc = new WebClient();
-            wc.Headers.Add( "email", settings.Email );
-            wc.Headers.Add( "password", settings.Password );
-            
-            Uri uri = new Uri( settings.HelpdeskAddress );
-            string requestPath = "/api/tickets?fromCommentId={0}&status=Open";
-            string response = wc.DownloadString( new Uri( uri, string.Format( requestPath, settings.LastCommentID ?? 0 ) ) );
-            return response;
+            using( WebClient wc = new WebClient() )
+            {
+                wc.Headers.Add( "email", settings.Email );
+                wc.Headers.Add( "password", settings.Password );
+
+                Uri uri = new Uri( settings.HelpdeskAddress );
+                string requestPath = "/api/tickets?fromCommentId={0}&status=Open";
+                string response = wc.DownloadString( new Uri( uri, string.Format( requestPath, settings.LastCommentID ?? 0 ) ) );
+                return response;
+            }
         }
 
         private bool IsUnexpectedResponse( XDocument document )
