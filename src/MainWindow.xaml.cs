@@ -75,21 +75,23 @@ namespace drateDex.Helpdesk.Notifier
                 // Server may have sent back a response (e.g. 503 SERVICE UNAVAILABLE - Throttling)
                 if( ex.Status == WebExceptionStatus.ProtocolError )
                 {
-                    var response = ex.Response as HttpWebResponse;
-                    if( response.StatusCode == HttpStatusCode.ServiceUnavailable )
+                    using( var response = ex.Response as HttpWebResponse )
                     {
-                        string retryAfter = response.Headers.Get( "Retry-After" );
-                        int seconds;
-                        if( int.TryParse( retryAfter, out seconds ) )
+                        if( response.StatusCode == HttpStatusCode.ServiceUnavailable )
                         {
-                            SetNoConnection( TimeSpan.FromSeconds( seconds ), "Server is busy" );
-                        }
-                        else
-                        {
-                            SetNoConnection( "Server is busy" );
-                        }
+                            string retryAfter = response.Headers.Get( "Retry-After" );
+                            int seconds;
+                            if( int.TryParse( retryAfter, out seconds ) )
+                            {
+                                SetNoConnection( TimeSpan.FromSeconds( seconds ), "Server is busy" );
+                            }
+                            else
+                            {
+                                SetNoConnection( "Server is busy" );
+                            }
 
-                        return false;
+                            return false;
+                        }
                     }
                 }
 
