@@ -213,8 +213,7 @@ namespace drateDex.Helpdesk.Notifier
 
                 Uri uri = new Uri( settings.HelpdeskAddress );
                 string requestPath = "/api/tickets?fromCommentId={0}&status=Open";
-                string response = wc.DownloadString( new Uri( uri, string.Format( requestPath, settings.LastCommentID ?? 0 ) ) );
-                return response;
+                return wc.DownloadString( new Uri( uri, string.Format( requestPath, settings.LastCommentID ?? 0 ) ) );
             }
         }
 
@@ -283,8 +282,7 @@ namespace drateDex.Helpdesk.Notifier
         private string RemoveEmptyLines( string text )
         {
             string removeWhitespaceRegex = @"(\r?\n\s*){2,}";
-            string answer = Regex.Replace( text, removeWhitespaceRegex, Environment.NewLine );
-            return answer;
+            return Regex.Replace( text, removeWhitespaceRegex, Environment.NewLine );
         }
 
         protected override void OnClosing( CancelEventArgs e )
