@@ -241,16 +241,15 @@ namespace drateDex.Helpdesk.Notifier
 
         private long? GetMaxCommentIDFromXMLDocument( XDocument document )
         {
-            var maxCommentIDs = from ts in document.Descendants( "Tickets" )
-                                from t in ts.Descendants( "Ticket" )
-                                from cs in t.Descendants( "Comments" )
-                                from c in cs.Descendants( "Comment" )
-                                select Convert.ToInt64( c.Attribute( "Id" ).Value );
+            var commentIDs = from ts in document.Descendants( "Tickets" )
+                             from t in ts.Descendants( "Ticket" )
+                             from cs in t.Descendants( "Comments" )
+                             from c in cs.Descendants( "Comment" )
+                             select Convert.ToInt64( c.Attribute( "Id" ).Value );
 
-            long[] array = maxCommentIDs.ToArray();
-            if( array.Length > 0 )
+            if( commentIDs.Any() )
             {
-                return maxCommentIDs.Max(); // Fetch the max comment id and update the LastCommentID
+                return commentIDs.Max(); // Fetch the max comment id and update the LastCommentID
             }
             return null;
         }
